@@ -37,8 +37,8 @@ namespace PdfPageCLI.Commands
             float yOffset = 0;
             bool isFront = true;
             bool isFullScreen = true;
-            C_Watermark_Horizalign horizAlign = C_Watermark_Horizalign.C_Center;
-            C_Watermark_Vertalign vertAlign = C_Watermark_Vertalign.C_Middle;
+            C_Watermark_Horizalign horizAlign = C_Watermark_Horizalign.C_Watermark_Horizalign_Center;
+            C_Watermark_Vertalign vertAlign = C_Watermark_Vertalign.C_Watermark_Vertalign_Center;
             bool overwrite = false;
 
             for (int i = 0; i < args.Length; i++)
@@ -192,7 +192,7 @@ namespace PdfPageCLI.Commands
                 string resolvedOutput = ResolveOutputPath(inputFile, outputPath, outputName);
                 PdfHelper.EnsureOutputPath(resolvedOutput, overwrite);
 
-                watermark = doc.InitWatermark(C_Watermark_Type.C_Text);
+                watermark = doc.InitWatermark(C_Watermark_Type.C_Watermark_Type_Text);
                 // A null watermark and an invalid one are both initialization failures, and both
                 // exit with 3.
                 if (watermark == null || !watermark.IsValid())
@@ -333,13 +333,13 @@ namespace PdfPageCLI.Commands
             switch (input.ToLowerInvariant())
             {
                 case "left":
-                    align = C_Watermark_Horizalign.C_Left;
+                    align = C_Watermark_Horizalign.C_Watermark_Horizalign_Left;
                     return true;
                 case "center":
-                    align = C_Watermark_Horizalign.C_Center;
+                    align = C_Watermark_Horizalign.C_Watermark_Horizalign_Center;
                     return true;
                 case "right":
-                    align = C_Watermark_Horizalign.C_Right;
+                    align = C_Watermark_Horizalign.C_Watermark_Horizalign_Right;
                     return true;
                 default:
                     // The out value is a cast of -1 that matches none of the named members. It is
@@ -354,15 +354,15 @@ namespace PdfPageCLI.Commands
             switch (input.ToLowerInvariant())
             {
                 case "top":
-                    align = C_Watermark_Vertalign.C_Top;
+                    align = C_Watermark_Vertalign.C_Watermark_Vertalign_Top;
                     return true;
                 case "center":
-                    // "center" maps to C_Middle, so the command line uses the same word for both
-                    // axes.
-                    align = C_Watermark_Vertalign.C_Middle;
+                    // "center" maps to C_Watermark_Vertalign_Center, so the command line uses the same
+                    // word for both axes.
+                    align = C_Watermark_Vertalign.C_Watermark_Vertalign_Center;
                     return true;
                 case "bottom":
-                    align = C_Watermark_Vertalign.C_Bottom;
+                    align = C_Watermark_Vertalign.C_Watermark_Vertalign_Bottom;
                     return true;
                 default:
                     align = (C_Watermark_Vertalign)(-1);
