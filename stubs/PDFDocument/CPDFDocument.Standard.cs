@@ -3,7 +3,9 @@
 // language and tagged mark) and writes the document through PDFsharp 6.2.4. It does not rework
 // the content itself: fonts, transparency and structure stay as they are.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Text;
 using PdfSharp.Pdf;
@@ -69,7 +71,7 @@ namespace ComPDFKit.PDFDocument
             {
                 var written = new MemoryStream();
                 Pdf.Save(written, false);
-                File.WriteAllBytes(filePath, ReplaceMetadata(written.ToArray(), Xmp(type, title)));
+                File.WriteAllBytes(filePath, AppendUpdate(written.ToArray(), MetadataStream(Xmp(type, title)), null));
                 return true;
             }
             catch (Exception)
@@ -79,13 +81,19 @@ namespace ComPDFKit.PDFDocument
         }
 
         /// <summary>
-        /// PDFsharp writes XMP metadata of its own on every save, so the standard's metadata takes
-        /// the place of that object in an incremental update appended to the written file.
+        /// PDFsharp writes XMP metadata and document information of its own on every save, so
+        /// what takes their place goes into an incremental update appended to the written file.
+        /// A null body leaves that object as PDFsharp wrote it.
         /// </summary>
-        private static byte[] ReplaceMetadata(byte[] pdf, string xmp)
+        private static byte[] AppendUpdate(byte[] pdf, byte[] metadataBody, byte[] infoBody)
         {
             PdfDocument written = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
-            int number = written.Internals.Catalog.Elements.GetReference("/Metadata").ObjectNumber;
+            var bodies = new SortedDictionary<int, byte[]>();
+            if (metadataBody != null)
+                bodies[written.Internals.Catalog.Elements.GetReference("/Metadata").ObjectNumber] = metadataBody;
+            if (infoBody != null)
+                bodies[written.Info.Reference.ObjectNumber] = infoBody;
+
             string text = Encoding.Latin1.GetString(pdf);
             int trailerAt = text.LastIndexOf("trailer", StringComparison.Ordinal);
             int startXrefAt = text.LastIndexOf("startxref", StringComparison.Ordinal);
@@ -93,16 +101,26 @@ namespace ComPDFKit.PDFDocument
             string previousXref = text.Substring(startXrefAt + 9).Trim().Split('\n', '\r')[0];
             trailer = trailer.Substring(0, trailer.LastIndexOf(">>", StringComparison.Ordinal)) + "/Prev " + previousXref + ">>";
 
-            byte[] body = Encoding.UTF8.GetBytes(xmp);
             var output = new MemoryStream();
             output.Write(pdf);
-            long objectAt = output.Length;
-            output.Write(Encoding.ASCII.GetBytes($"{number} 0 obj\n<</Type/Metadata/Subtype/XML/Length {body.Length}>>\nstream\n"));
-            output.Write(body);
-            output.Write(Encoding.ASCII.GetBytes("\nendstream\nendobj\n"));
+            var xref = new StringBuilder("xref\n");
+            foreach (var (number, body) in bodies)
+            {
+                xref.Append($"{number} 1\n{output.Length:D10} 00000 n \n");
+                output.Write(Encoding.ASCII.GetBytes(number + " 0 obj\n"));
+                output.Write(body);
+                output.Write(Encoding.ASCII.GetBytes("\nendobj\n"));
+            }
             long xrefAt = output.Length;
-            output.Write(Encoding.ASCII.GetBytes($"xref\n{number} 1\n{objectAt:D10} 00000 n \ntrailer\n{trailer}\nstartxref\n{xrefAt}\n%%EOF\n"));
+            output.Write(Encoding.ASCII.GetBytes($"{xref}trailer\n{trailer}\nstartxref\n{xrefAt}\n%%EOF\n"));
             return output.ToArray();
+        }
+
+        private static byte[] MetadataStream(string xmp)
+        {
+            byte[] xml = Encoding.UTF8.GetBytes(xmp);
+            return Encoding.ASCII.GetBytes($"<</Type/Metadata/Subtype/XML/Length {xml.Length}>>\nstream\n")
+                .Concat(xml).Concat(Encoding.ASCII.GetBytes("\nendstream")).ToArray();
         }
 
         /// <summary>
