@@ -111,9 +111,7 @@ namespace ComPDFKit.Compare
                 resources.Elements["/XObject"] = forms;
                 PdfDictionary overlay = Form(pdf, page.MediaBox, Encoding.ASCII.GetBytes(content), resources);
                 overlay.Elements["/Group"] = group;
-                var xObjects = new PdfDictionary(pdf);
-                xObjects.Elements.SetReference("/Overlay", overlay);
-                page.Resources.Elements["/XObject"] = xObjects;
+                CPDFDocument.AddResource(page, "/XObject", "/Overlay", overlay);
                 page.Contents.ReplaceContent(Operators("q /Overlay Do Q"));
 
                 if (oldPage != null)
@@ -143,13 +141,7 @@ namespace ComPDFKit.Compare
             state.Elements.SetReal("/ca", fillAlpha);
             state.Elements.SetName("/BM", "/" + mode);
             pdf.Internals.AddObject(state);
-            PdfDictionary states = page.Resources.Elements.GetDictionary("/ExtGState");
-            if (states == null)
-            {
-                states = new PdfDictionary(pdf);
-                page.Resources.Elements["/ExtGState"] = states;
-            }
-            states.Elements.SetReference("/CompareState", state);
+            CPDFDocument.AddResource(page, "/ExtGState", "/CompareState", state);
 
             string rgb = string.Join(" ", color.Select(c => (c / 255.0).ToString("0.###", CultureInfo.InvariantCulture)));
             CSequence content = Operators($"/CompareState gs /DeviceRGB CS /DeviceRGB cs {rgb} RG {rgb} rg" + (_noFill ? " 3 Tr" : ""));

@@ -120,6 +120,20 @@ namespace ComPDFKit.PDFDocument
             }
         }
 
+        /// <summary>
+        /// Names a resource of the kind ("/XObject", "/ExtGState") in the page's resources.
+        /// </summary>
+        internal static void AddResource(PdfPage page, string kind, string name, PdfDictionary resource)
+        {
+            PdfDictionary resources = page.Resources.Elements.GetDictionary(kind);
+            if (resources == null)
+            {
+                resources = new PdfDictionary(page.Owner);
+                page.Resources.Elements[kind] = resources;
+            }
+            resources.Elements.SetReference(name, resource);
+        }
+
         public void Release()
         {
             Pdf?.Dispose();

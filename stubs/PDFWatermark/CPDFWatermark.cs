@@ -204,7 +204,7 @@ namespace ComPDFKit.PDFWatermark
             form.Elements["/Resources"] = canvas.Elements["/Resources"];
 
             string name = "/Watermark" + number + "_" + pageIndex;
-            AddResource(page, "/XObject", name, form);
+            CPDFDocument.AddResource(page, "/XObject", name, form);
             var mark = new PdfDictionary(pdf);
             mark.CreateStream(Encoding.ASCII.GetBytes("q " + name + " Do Q\n"));
             mark.Elements.SetInteger(CPDFDocument.WatermarkKey, number);
@@ -213,17 +213,6 @@ namespace ComPDFKit.PDFWatermark
                 page.Contents.Elements.Add(mark.Reference);
             else
                 page.Contents.Elements.Insert(0, mark.Reference);
-        }
-
-        private void AddResource(PdfPage page, string kind, string name, PdfDictionary resource)
-        {
-            PdfDictionary resources = page.Resources.Elements.GetDictionary(kind);
-            if (resources == null)
-            {
-                resources = new PdfDictionary(_document.Pdf);
-                page.Resources.Elements[kind] = resources;
-            }
-            resources.Elements.SetReference(name, resource);
         }
 
         /// <summary>
@@ -260,7 +249,7 @@ namespace ComPDFKit.PDFWatermark
             state.Elements.SetReal("/CA", _opacity / 255.0);
             pdf.Internals.AddObject(state);
             string name = "/Watermark" + number;
-            AddResource(page, "/ExtGState", name, state);
+            CPDFDocument.AddResource(page, "/ExtGState", name, state);
             // PDFsharp sets its own opaque graphics states as it draws, so the opacity follows each.
             string content = Regex.Replace(Encoding.Latin1.GetString(stream.Stream.Value), @"/\S+ gs\b", match => match.Value + " " + name + " gs");
             stream.Stream.Value = Encoding.Latin1.GetBytes("q " + name + " gs\n" + content + "\nQ\n");
