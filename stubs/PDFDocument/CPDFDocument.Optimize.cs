@@ -40,7 +40,7 @@ namespace ComPDFKit.PDFDocument
                     if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_PAGE_CONTENT))
                         page.Contents.ReplaceContent(ContentReader.ReadContent(page));
                     if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_IMAGE) && _optimizeOption.ImageOption != null)
-                        CompressImages(page, _optimizeOption.ImageOption);
+                        CompressImages(page, _optimizeOption.ImageOption, _optimizeOption.ImageQuality ?? _optimizeOption.ImageOption.Quality);
                 }
                 if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_WIDGET))
                     catalog.Elements.Remove("/AcroForm");
@@ -119,11 +119,12 @@ namespace ComPDFKit.PDFDocument
         }
 
         /// <summary>
-        /// Re-encodes each 8-bit grey or RGB image of the page as JPEG at the option's quality,
-        /// first scaled down to TargetPpi where its resolution (pixel width over the page's width
-        /// in inches) is above UperPpi; an image is replaced only when that makes it smaller.
+        /// Re-encodes each 8-bit grey or RGB image of the page as JPEG at the quality (the one set
+        /// on its own, else the image option's), first scaled down to TargetPpi where its
+        /// resolution (pixel width over the page's width in inches) is above UperPpi; an image is
+        /// replaced only when that makes it smaller.
         /// </summary>
-        private static void CompressImages(PdfPage page, CPDFOptimizeImageOption option)
+        private static void CompressImages(PdfPage page, CPDFOptimizeImageOption option, int quality)
         {
             PdfDictionary xObjects = page.Resources.Elements.GetDictionary("/XObject");
             if (xObjects == null)
@@ -143,7 +144,7 @@ namespace ComPDFKit.PDFDocument
                     var size = new SKImageInfo(Math.Max(1, (int)Math.Round(bitmap.Width * factor)), Math.Max(1, (int)Math.Round(bitmap.Height * factor)), bitmap.ColorType);
                     scaled = bitmap.Resize(size, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
                 }
-                using SKData jpeg = scaled.Encode(SKEncodedImageFormat.Jpeg, option.Quality);
+                using SKData jpeg = scaled.Encode(SKEncodedImageFormat.Jpeg, quality);
                 if (jpeg != null && jpeg.Size < image.Stream.Length)
                 {
                     image.Stream.Value = jpeg.ToArray();

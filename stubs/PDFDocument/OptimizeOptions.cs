@@ -42,7 +42,7 @@ namespace ComPDFKit.PDFDocument
     {
         internal CPDF_OPTIMIZE_FLAG Flags { get; private set; }
         internal CPDFOptimizeImageOption ImageOption { get; private set; }
-        internal int ImageQuality { get; private set; }
+        internal int? ImageQuality { get; private set; }
 
         public void SetFlag(CPDF_OPTIMIZE_FLAG flag)
         {
