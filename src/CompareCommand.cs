@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using PdfPageCLI.Helpers;
 using ComPDFKit.PDFDocument;
@@ -71,21 +72,20 @@ namespace PdfPageCLI.Commands
                 else if (arg == "--old-stroke-alpha")
                 {
                     // The value must parse as a float and lie within 0 to 1 inclusive. Parsing
-                    // follows the current culture, so "0.5" may be rejected where the comma is the
-                    // decimal separator.
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out oldStrokeAlpha) || oldStrokeAlpha < 0f || oldStrokeAlpha > 1f) { ConsoleHelper.WriteError("--old-stroke-alpha must be a value between 0-1"); return 1; }
+                    // uses the invariant culture, so "0.5" is read the same in every locale.
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out oldStrokeAlpha) || oldStrokeAlpha < 0f || oldStrokeAlpha > 1f) { ConsoleHelper.WriteError("--old-stroke-alpha must be a value between 0-1"); return 1; }
                 }
                 else if (arg == "--new-stroke-alpha")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out newStrokeAlpha) || newStrokeAlpha < 0f || newStrokeAlpha > 1f) { ConsoleHelper.WriteError("--new-stroke-alpha must be a value between 0-1"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out newStrokeAlpha) || newStrokeAlpha < 0f || newStrokeAlpha > 1f) { ConsoleHelper.WriteError("--new-stroke-alpha must be a value between 0-1"); return 1; }
                 }
                 else if (arg == "--old-fill-alpha")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out oldFillAlpha) || oldFillAlpha < 0f || oldFillAlpha > 1f) { ConsoleHelper.WriteError("--old-fill-alpha must be a value between 0-1"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out oldFillAlpha) || oldFillAlpha < 0f || oldFillAlpha > 1f) { ConsoleHelper.WriteError("--old-fill-alpha must be a value between 0-1"); return 1; }
                 }
                 else if (arg == "--new-fill-alpha")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out newFillAlpha) || newFillAlpha < 0f || newFillAlpha > 1f) { ConsoleHelper.WriteError("--new-fill-alpha must be a value between 0-1"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out newFillAlpha) || newFillAlpha < 0f || newFillAlpha > 1f) { ConsoleHelper.WriteError("--new-fill-alpha must be a value between 0-1"); return 1; }
                 }
                 else if (arg == "--no-fill")
                 {

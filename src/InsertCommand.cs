@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using ComPDFKit.PDFDocument;
 using PdfPageCLI.Helpers;
@@ -111,7 +112,7 @@ namespace PdfPageCLI.Commands
                         ConsoleHelper.WriteError("--width requires a width");
                         return 1;
                     }
-                    if (!float.TryParse(args[++i], out imageWidth) || imageWidth <= 0)
+                    if (!float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out imageWidth) || imageWidth <= 0)
                     {
                         ConsoleHelper.WriteError("--width must be a positive number");
                         return 1;
@@ -124,7 +125,7 @@ namespace PdfPageCLI.Commands
                         ConsoleHelper.WriteError("--height requires a height");
                         return 1;
                     }
-                    if (!float.TryParse(args[++i], out imageHeight) || imageHeight <= 0)
+                    if (!float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out imageHeight) || imageHeight <= 0)
                     {
                         ConsoleHelper.WriteError("--height must be a positive number");
                         return 1;

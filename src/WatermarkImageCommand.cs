@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using ComPDFKit.PDFWatermark;
@@ -68,7 +69,7 @@ namespace PdfPageCLI.Commands
                 {
                     // The index is advanced inside the condition, so a failed parse still consumes
                     // the value token. The command returns right away anyway.
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out rotation))
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out rotation))
                     {
                         ConsoleHelper.WriteError("--rotation requires a number");
                         return 1;
@@ -78,7 +79,7 @@ namespace PdfPageCLI.Commands
                 {
                     // Zero and negative scales are rejected. A value that fails to parse also sets
                     // scale to 0 through TryParse, but the command returns here in both cases.
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out scale) || scale <= 0)
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out scale) || scale <= 0)
                     {
                         ConsoleHelper.WriteError("--scale must be a positive number");
                         return 1;
@@ -112,7 +113,7 @@ namespace PdfPageCLI.Commands
                 }
                 else if (arg == "--x-offset")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out xOffset))
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out xOffset))
                     {
                         ConsoleHelper.WriteError("--x-offset requires a number");
                         return 1;
@@ -120,7 +121,7 @@ namespace PdfPageCLI.Commands
                 }
                 else if (arg == "--y-offset")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out yOffset))
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out yOffset))
                     {
                         ConsoleHelper.WriteError("--y-offset requires a number");
                         return 1;
@@ -130,7 +131,7 @@ namespace PdfPageCLI.Commands
                 {
                     // Spacing may be zero but not negative. It is set even for --single, where the
                     // watermark is not tiled.
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out hSpacing) || hSpacing < 0)
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out hSpacing) || hSpacing < 0)
                     {
                         ConsoleHelper.WriteError("--h-spacing requires a non-negative number");
                         return 1;
@@ -138,7 +139,7 @@ namespace PdfPageCLI.Commands
                 }
                 else if (arg == "--v-spacing")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out vSpacing) || vSpacing < 0)
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out vSpacing) || vSpacing < 0)
                     {
                         ConsoleHelper.WriteError("--v-spacing requires a non-negative number");
                         return 1;

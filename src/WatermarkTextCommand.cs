@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.IO;
 using PdfPageCLI.Helpers;
@@ -69,17 +70,17 @@ namespace PdfPageCLI.Commands
                     if (i + 1 >= args.Length) { ConsoleHelper.WriteError("--font-size requires a positive number"); return 1; }
                     // The size must be strictly positive, so 0 is rejected. The rotation just
                     // below may be any float, including a negative one.
-                    if (!float.TryParse(args[++i], out fontSize) || fontSize <= 0) { ConsoleHelper.WriteError("--font-size must be a positive number"); return 1; }
+                    if (!float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out fontSize) || fontSize <= 0) { ConsoleHelper.WriteError("--font-size must be a positive number"); return 1; }
                 }
                 else if (arg == "--rotation")
                 {
                     if (i + 1 >= args.Length) { ConsoleHelper.WriteError("--rotation requires an angle"); return 1; }
-                    if (!float.TryParse(args[++i], out rotation)) { ConsoleHelper.WriteError("--rotation must be a number"); return 1; }
+                    if (!float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out rotation)) { ConsoleHelper.WriteError("--rotation must be a number"); return 1; }
                 }
                 else if (arg == "--scale")
                 {
                     if (i + 1 >= args.Length) { ConsoleHelper.WriteError("--scale requires a positive number"); return 1; }
-                    if (!float.TryParse(args[++i], out scale) || scale <= 0) { ConsoleHelper.WriteError("--scale must be a positive number"); return 1; }
+                    if (!float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out scale) || scale <= 0) { ConsoleHelper.WriteError("--scale must be a positive number"); return 1; }
                 }
                 else if (arg == "--opacity")
                 {
@@ -105,20 +106,20 @@ namespace PdfPageCLI.Commands
                 }
                 else if (arg == "--x-offset")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out xOffset)) { ConsoleHelper.WriteError("--x-offset requires a number"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out xOffset)) { ConsoleHelper.WriteError("--x-offset requires a number"); return 1; }
                 }
                 else if (arg == "--y-offset")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out yOffset)) { ConsoleHelper.WriteError("--y-offset requires a number"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out yOffset)) { ConsoleHelper.WriteError("--y-offset requires a number"); return 1; }
                 }
                 else if (arg == "--h-spacing")
                 {
                     // A spacing of zero is allowed. Only negative values are rejected.
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out horizSpacing) || horizSpacing < 0) { ConsoleHelper.WriteError("--h-spacing requires a non-negative number"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out horizSpacing) || horizSpacing < 0) { ConsoleHelper.WriteError("--h-spacing requires a non-negative number"); return 1; }
                 }
                 else if (arg == "--v-spacing")
                 {
-                    if (i + 1 >= args.Length || !float.TryParse(args[++i], out vertSpacing) || vertSpacing < 0) { ConsoleHelper.WriteError("--v-spacing requires a non-negative number"); return 1; }
+                    if (i + 1 >= args.Length || !float.TryParse(args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out vertSpacing) || vertSpacing < 0) { ConsoleHelper.WriteError("--v-spacing requires a non-negative number"); return 1; }
                 }
                 else if (arg == "--front")
                 {
