@@ -33,6 +33,7 @@ namespace ComPDFKit.PDFDocument
             try
             {
                 PdfCatalog catalog = Pdf.Internals.Catalog;
+                var compressed = new HashSet<PdfDictionary>();
                 foreach (PdfPage page in Pdf.Pages)
                 {
                     if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_ANNOTATION) || flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_WIDGET))
@@ -40,7 +41,7 @@ namespace ComPDFKit.PDFDocument
                     if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_PAGE_CONTENT))
                         page.Contents.ReplaceContent(ContentReader.ReadContent(page));
                     if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_IMAGE) && _optimizeOption.ImageOption != null)
-                        CompressImages(page, _optimizeOption.ImageOption, _optimizeOption.ImageQuality ?? _optimizeOption.ImageOption.Quality);
+                        CompressImages(page, _optimizeOption.ImageOption, _optimizeOption.ImageQuality ?? _optimizeOption.ImageOption.Quality, compressed);
                 }
                 if (flags.HasFlag(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_WIDGET))
                     catalog.Elements.Remove("/AcroForm");
@@ -122,16 +123,17 @@ namespace ComPDFKit.PDFDocument
         /// Re-encodes each 8-bit grey or RGB image of the page as JPEG at the quality (the one set
         /// on its own, else the image option's), first scaled down to TargetPpi where its
         /// resolution (pixel width over the page's width in inches) is above UperPpi; an image is
-        /// replaced only when that makes it smaller.
+        /// replaced only when that makes it smaller. An image shared by pages is done once, on the
+        /// first page that uses it.
         /// </summary>
-        private static void CompressImages(PdfPage page, CPDFOptimizeImageOption option, int quality)
+        private static void CompressImages(PdfPage page, CPDFOptimizeImageOption option, int quality, HashSet<PdfDictionary> compressed)
         {
             PdfDictionary xObjects = page.Resources.Elements.GetDictionary("/XObject");
             if (xObjects == null)
                 return;
             foreach (string key in xObjects.Elements.Keys.ToList())
             {
-                if (xObjects.Elements.GetObject(key) is not PdfDictionary image || image.Elements.GetName("/Subtype") != "/Image" || image.Stream == null)
+                if (xObjects.Elements.GetObject(key) is not PdfDictionary image || image.Elements.GetName("/Subtype") != "/Image" || image.Stream == null || !compressed.Add(image))
                     continue;
                 using SKBitmap bitmap = DecodeImage(image);
                 if (bitmap == null)
