@@ -301,46 +301,44 @@ namespace PdfPageCLI.Commands
         {
             // These three flags form the baseline that every run applies. Each option below only
             // adds bits with OR and never clears one, so the baseline cannot be switched off.
-            int flags = (int)(CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_UNUSED |
-                             CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_EMPTY |
-                             CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_STREAM_FLATE);
+            CPDF_OPTIMIZE_FLAG flags = CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_UNUSED |
+                                       CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_EMPTY |
+                                       CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OBJ_STREAM_FLATE;
 
             if (compressImages)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_IMAGE;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_IMAGE;
             }
             if (fastWebView)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_FAST_WEB_VIEW;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_FAST_WEB_VIEW;
             }
             if (optimizePageContent)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_PAGE_CONTENT;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_PAGE_CONTENT;
             }
             if (removeAnnotations)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_ANNOTATION;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_ANNOTATION;
             }
             if (removeBookmarks)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OUTLINE;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_OUTLINE;
             }
             if (removeForm)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_WIDGET;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_WIDGET;
             }
             if (removeMetadata)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_META;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_META;
             }
             if (removeDocInfo)
             {
-                flags |= (int)CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_DOCINFO;
+                flags |= CPDF_OPTIMIZE_FLAG.CPDF_OPTIMIZE_DOCINFO;
             }
 
-            // The flags are combined as an int and cast back, because OR on the enum values here
-            // is done on the underlying integer.
-            option.SetFlag((CPDF_OPTIMIZE_FLAG)flags);
+            option.SetFlag(flags);
 
             // The image options are set only when compression is enabled. Otherwise the library
             // keeps its own image settings, and the IMAGE flag is off anyway.
